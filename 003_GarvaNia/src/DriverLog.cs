@@ -37,7 +37,7 @@ namespace GarvaNia
         /// Registers the sink on a Serilog configuration; a null format provider renders messages
         /// with default formatting.
         /// </summary>
-        public static LoggerConfiguration DriverLogSink(
+        public static Serilog.LoggerConfiguration DriverLogSink(
             this LoggerSinkConfiguration loggerConfiguration,
             IFormatProvider formatProvider = null)
         {

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 
-namespace GarvaNia
+namespace GarvaNia.PlaybackSessions
 {
     /// <summary>
     /// A recording on the device plus a locally cached file that is deleted when the last playback

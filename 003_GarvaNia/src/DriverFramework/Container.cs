@@ -22,6 +22,7 @@ namespace GarvaNia.DriverFramework
             base.ConnectionManager = new Managers.ConnectionManager(this);
             StreamManager = new Managers.StreamManager(this);
             PlaybackManager = new Managers.PlaybackManager(this);
+            PtzManager = new Managers.PtzManager(this);
             RecordingManager = new Managers.RecordingManager(this);
             // The database manager creates the database file synchronously and starts migration in
             // the background during container construction.

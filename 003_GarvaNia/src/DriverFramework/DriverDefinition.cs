@@ -21,8 +21,9 @@ namespace GarvaNia.DriverFramework
         public static readonly string Version = typeof(DriverDefinition).Assembly.GetName().Version.ToString();
         public static readonly List<Api.Models.Product> SupportedProducts = new List<Api.Models.Product>
         {
-            Api.Models.Product.DRIVERS_LICENSE,
-            Api.Models.Product.RECEIPT,
+            Api.Models.Product.T2,
+            Api.Models.Product.T2P,
+            Api.Models.Product.T3,
         };
 
         public static readonly List<ProductDefinition> SupportedProductDefinitions;

@@ -26,7 +26,7 @@ namespace GarvaNia.DriverFramework
         /// Linear reverse lookup, fine for three entries; throws for any unknown identifier instead
         /// of returning a default.
         /// </summary>
-        public static Device GetDevice(Guid guid)
+        public static Device GetDevice(this Guid guid)
         {
             foreach (var x in DeviceDetails)
             {

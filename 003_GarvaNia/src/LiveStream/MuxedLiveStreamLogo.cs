@@ -35,7 +35,7 @@ namespace GarvaNia.LiveStream
         static MuxedLiveStreamLogo()
         {
             // Load logo
-            _logo = Helpers.Resource.Extract(Assembly.GetExecutingAssembly(), "GarvaNia.Resources.Dallabex-Logo-1280x720.jpg");
+            _logo = Util.Helpers.Resource.Extract(Assembly.GetExecutingAssembly(), "GarvaNia.Resources.Dallabex-Logo-1280x720.jpg");
             if (_logo is null)
             {
                 Log.Error("Failed to load logo from resources");

@@ -141,15 +141,18 @@ namespace GarvaNia.DriverFramework.Managers
       else
       {
         // Without a connection the body camera layout (T3) is the fallback.
-        product = Product.DallaBexT3;
+        product = Product.T3;
       }
 
       switch (product)
       {
-        case Product.DallaBexMVB:
+        case Product.M2_MVB_10:
+        case Product.M2_MVB_20:
+        case Product.M2_MVB_30:
           return BuildDevicesForMVB();
-        case Product.DallaBexCX25:
-        case Product.DallaBexT3:
+        case Product.T2:
+        case Product.T2P:
+        case Product.T3:
           return BuildDevicesForBodycam();
         default:
           Log.Error("Driver does not support the {ProductName} ({ProductCode}) product", product.Name(),

@@ -32,7 +32,7 @@ namespace GarvaNia.DriverFramework.Managers
     private SecureString _password;
     private bool _connected;
     private bool _authenticationIssue;
-    private Device _device;
+    private Api.Models.Device _device;
     private string _connectMessage = string.Empty;
 
     public override bool IsConnected
@@ -54,7 +54,7 @@ namespace GarvaNia.DriverFramework.Managers
     /// <summary>
     /// Returns null when the connection is down, even if a device was fetched earlier.
     /// </summary>
-    public Device Device => IsConnected ? _device : null;
+    public Api.Models.Device Device => IsConnected ? _device : null;
 
     /// <summary>
     /// This is the interface that provides access to the media data (audio + video, etc.) from the device.
@@ -197,9 +197,9 @@ namespace GarvaNia.DriverFramework.Managers
         // The live stream type depends on the product; MVB and any other product throw here.
         MuxedLiveStream = Device.Product switch
         {
-          Product.DallaBexCX25 => new MuxedLiveStreamLogo(),
-          Product.DallaBexCX50 => new MuxedLiveStreamLogo(),
-          Product.DallaBexT3 => new MuxedLiveStreamT3(this),
+          Product.T2 => new MuxedLiveStreamLogo(),
+          Product.T2P => new MuxedLiveStreamLogo(),
+          Product.T3 => new MuxedLiveStreamT3(this),
           _ => throw new Exception("The device that was connected to is of a type (" + _device.Product.Name() + ") that is currently not supported.")
         };
       }

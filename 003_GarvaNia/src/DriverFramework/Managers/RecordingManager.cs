@@ -25,7 +25,7 @@ namespace GarvaNia.DriverFramework.Managers
       _container = container;
     }
 
-    public IEnumerable<Recording> GetRecordings(Device device)
+    public IEnumerable<Recording> GetRecordings(Api.Models.Device device)
     {
       // The list is copied, so callers can enumerate it while other threads add or remove
       // recordings.
@@ -97,7 +97,7 @@ namespace GarvaNia.DriverFramework.Managers
     /// Retrieve the recording descriptors from the database and then from ZCM
     /// We're looking for any new recordings to retrieve
     /// </summary>
-    public void FetchRecordings(Device device)
+    public void FetchRecordings(Api.Models.Device device)
     {
       lock (_recordingsLock)
       {
