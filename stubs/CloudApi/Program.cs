@@ -60,7 +60,7 @@ app.MapPost("/api/auth", (HttpRequest request) =>
     return Results.Json(new { jwt = token, token_type = "Bearer", expires_in = (int)lifetime.TotalSeconds });
 });
 
-app.MapGet("/api/v1/devices/{uuid:guid}/milestone", (HttpRequest request, Guid uuid) =>
+app.MapGet("/api/v1/devices/{uuid:guid}/{integration}", (HttpRequest request, Guid uuid) =>
 {
     if (Account(request) is not int accountId)
     {
@@ -80,7 +80,7 @@ app.MapGet("/api/v1/livedevice/{id:int}", (HttpRequest request, int id) =>
     return live == null ? Results.NotFound() : Json(new JsonObject { ["cuid"] = live["cuid"]?.DeepClone(), ["StateId"] = live["StateId"].DeepClone() });
 });
 
-app.MapGet("/api/v1/recordings/{date}/{uuid:guid}/milestone", (HttpRequest request, string date, Guid uuid) =>
+app.MapGet("/api/v1/recordings/{date}/{uuid:guid}/{integration}", (HttpRequest request, string date, Guid uuid) =>
 {
     if (Account(request) is not int accountId)
     {
