@@ -93,12 +93,7 @@ foreach (var device in devices)
         {
             for (int step = 0; step < 4; step++)
             {
-                var response = playback.ReadData(id);
-                Console.WriteLine($"  read: recording {response.SequenceNumber}, previous {response.Previous:O}, next {response.Next:O}");
-                foreach (var frame in response.Frames)
-                {
-                    Console.WriteLine($"    {Describe(frame.Header, frame.Data)}");
-                }
+                Print("read", playback.ReadData(id));
                 if (!playback.Navigate(id, NavigateCriteria.NextSequence))
                 {
                     break;
@@ -106,12 +101,7 @@ foreach (var device in devices)
             }
             if (playback.Navigate(id, NavigateCriteria.LastRecording))
             {
-                var last = playback.ReadData(id);
-                Console.WriteLine($"  last recording: {last.SequenceNumber}");
-                foreach (var frame in last.Frames)
-                {
-                    Console.WriteLine($"    {Describe(frame.Header, frame.Data)}");
-                }
+                Print("last recording", playback.ReadData(id));
             }
             foreach (var sequence in playback.GetSequences(id, SequenceType.RecordingSequence, DateTime.UtcNow, TimeSpan.FromDays(30), 10, TimeSpan.Zero, 0))
             {
@@ -149,6 +139,15 @@ Guid SafeOpen(string deviceId, string streamId)
     {
         Console.WriteLine($"  live session on {deviceId} failed: {e.GetType().Name}: {e.Message}");
         return Guid.Empty;
+    }
+}
+
+static void Print(string what, PlaybackReadResponse response)
+{
+    Console.WriteLine($"  {what}: recording {response.SequenceNumber}, previous {response.Previous:O}, next {response.Next:O}");
+    foreach (var frame in response.Frames)
+    {
+        Console.WriteLine($"    {Describe(frame.Header, frame.Data)}");
     }
 }
 

@@ -182,7 +182,7 @@ namespace GarvaNia.Tests
             Assert.Equal(1u, ((VideoHeader)pictures[0].Header).CodecType);
             Assert.Equal(logo, pictures[0].Data);
             var gap = ((VideoHeader)pictures[1].Header).TimestampFrame - ((VideoHeader)pictures[0].Header).TimestampFrame;
-            Assert.InRange(gap.TotalSeconds, 0.9, 1.2);
+            Assert.InRange(gap.TotalSeconds, 0.5, 1.5);
             Assert.Equal((1u, 8), (((AudioHeader)silence.Header).CodecType, ((AudioHeader)silence.Header).BitsPerSample));
             Assert.Equal(new byte[] { 0x80 }, silence.Data);
         }

@@ -173,6 +173,7 @@ namespace GarvaNia.Tests
             Assert.Equal(3ul, video.ClosestSampleIndex(Start101.AddSeconds(0.26)));
             Assert.Equal(0ul, video.ClosestSampleIndex(Start101.AddSeconds(-1)));
             Assert.Equal(60ul, video.ClosestSampleIndex(Start101.AddSeconds(10)));
+            Assert.Equal(6ul, index.Gps.ClosestSampleIndex(Start101.AddSeconds(6))); // the empty last sample ends the track
 
             // Offsets and sizes as ffprobe -show_packets gives them for the interleaved file.
             Assert.Equal(new long[] { 315, 4647, 19957 }, new uint[] { 0, 1, 20 }.Select(video.SampleOffset));

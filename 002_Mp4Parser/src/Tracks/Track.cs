@@ -100,7 +100,7 @@ namespace Mp4Parser.Tracks
         public ulong ClosestSampleIndex(ulong sampleTime)
         {
             // Early exit to skip the expensive search
-            if (sampleTime >= _mediaHeader.Duration)
+            if (sampleTime > _mediaHeader.Duration)
             {
                 return SampleCount;
             }
