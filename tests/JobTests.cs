@@ -190,6 +190,11 @@ namespace GarvaNia.Tests
         [Fact]
         public void RecordingList_IsStoredAndOnlyNewerOnesAreAskedNextTime()
         {
+            // A fresh database: the playback session, made straight after connecting, must find it migrated.
+            foreach (var file in Directory.GetFiles(_services.DataHome, "driver.db", SearchOption.AllDirectories))
+            {
+                File.Delete(file);
+            }
             var first = _services.Connect(Services.T3);
             first.PlaybackManager.Create(Id(Device.Video));
             var listed = first.RecordingManager.GetRecordings(first.ConnectionManager.Device).Select(r => r.Id).ToList();

@@ -33,13 +33,9 @@ namespace GarvaNia.DriverFramework.Managers
             this.CreateDatabaseFile();
             try
             {
-                // Migration runs in the background, so calls made right after construction may see
-                // old tables; the catch only covers starting the task, not errors inside the
-                // migration.
-                Task.Run(() =>
-                {
-                    this.MigrateDatabase();
-                });
+                // Migration finishes before the constructor returns, so the first query sees the
+                // newest tables; a failed migration is logged.
+                this.MigrateDatabase();
             }
             catch (Exception ex)
             {
