@@ -24,8 +24,8 @@ namespace GarvaNia.DriverFramework
             PlaybackManager = new Managers.PlaybackManager(this);
             PtzManager = new Managers.PtzManager(this);
             RecordingManager = new Managers.RecordingManager(this);
-            // The database manager creates the database file synchronously and starts migration in
-            // the background during container construction.
+            // The database manager creates and migrates the database file during container
+            // construction.
             DatabaseManager = new Managers.DatabaseManager(this);
         }
     }
