@@ -11,6 +11,9 @@ using GarvaNia.Api;
 using GarvaNia.Api.Models;
 using GarvaNia.DriverFramework;
 using GarvaNia.DriverFramework.Managers;
+using GarvaNia.LiveStream;
+using RtspClientSharp.RawFrames;
+using RtspClientSharp.RawFrames.Audio;
 using Serilog;
 using VideoOS.Platform.DriverFramework.Data;
 using VideoOS.Platform.DriverFramework.Data.Ptz;
@@ -104,9 +107,22 @@ namespace GarvaNia.Tests
         public void Connect_RefusesAWrongPasswordAndAUserWithoutDevice()
         {
             var connection = _services.NewContainer(Services.T3).ConnectionManager;
-
-            var lost = Assert.Throws<ConnectionLostException>(() => connection.Connect(_services.Cloud, "demo:" + Services.T3, Services.Secure("wrong"), null));
-            Assert.Contains("401", lost.Message);
+            var error = new StringWriter();
+            var original = Console.Error;
+            Console.SetError(error);
+            try
+            {
+                // The process-wide logger as DriverDefinition sets it up.
+                Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.DriverLogSink().CreateLogger();
+                Assert.Throws<AuthenticationException>(() => connection.Connect(_services.Cloud, "demo:" + Services.T3, Services.Secure("wrong"), null));
+                // Straight after the refusal the right password connects, and the driver still logs.
+                connection.Connect(_services.Cloud, "demo:" + Services.T3, Services.Secure(Services.Password), null);
+            }
+            finally
+            {
+                Console.SetError(original);
+            }
+            Assert.Contains("Found device " + Services.T3, error.ToString());
             Assert.Throws<AuthenticationException>(() => connection.Connect(_services.Cloud, "demo", Services.Secure(Services.Password), null));
         }
 
@@ -164,6 +180,24 @@ namespace GarvaNia.Tests
             var soundHeader = (AudioHeader)sound.Header;
             Assert.Equal((3u, 1u, 8000), (soundHeader.CodecType, soundHeader.CodecSubtype, soundHeader.Frequency));
             Assert.Equal((ulong)sound.Data.Length, soundHeader.Length);
+
+            // A G.726-32 frame: 80 bytes of 4-bit coded samples.
+            var g726 = new FrameFeed();
+            g726.Enable(ConfigurationManager.AudioStreamId);
+            g726.Receive(new RawG726Frame(DateTime.UtcNow, new ArraySegment<byte>(new byte[80]), 4));
+            var adpcm = (AudioHeader)g726.TakeFrame(ConfigurationManager.AudioStreamId).Header;
+            g726.Disable(ConfigurationManager.AudioStreamId);
+            Assert.Equal((9u, 3u, 160), (adpcm.CodecType, adpcm.CodecSubtype, adpcm.SampleCount));
+        }
+
+        /// <summary>
+        /// The RTSP live stream's frame handling, fed by hand; its address is never there.
+        /// </summary>
+        private class FrameFeed : MuxedLiveStreamRtsp
+        {
+            protected override Uri RtspUri() => null;
+
+            public void Receive(RawFrame frame) => ReceiveFrame(this, frame);
         }
 
         [Fact]

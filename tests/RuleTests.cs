@@ -88,7 +88,7 @@ namespace GarvaNia.Tests
         public async Task ConnectionApi_ReportsFailuresAndServesByteRanges()
         {
             var refused = new ConnectionAPI(_services.Cloud);
-            var signIn = await Assert.ThrowsAsync<Exception>(() => refused.ConnectAsync(new NetworkCredential("demo", "wrong")));
+            var signIn = await Assert.ThrowsAsync<UnauthorizedAccessException>(() => refused.ConnectAsync(new NetworkCredential("demo", "wrong")));
             Assert.StartsWith("Authentication failure: 401", signIn.Message);
 
             var api = new ConnectionAPI(_services.Cloud);
@@ -113,6 +113,7 @@ namespace GarvaNia.Tests
             Assert.Equal(new long[] { 201, 203 }, JobTests.Query(_services.DatabaseFile, "SELECT id FROM recording_descriptors WHERE device_id = 14 ORDER BY id"));
 
             Assert.Equal(Services.RecordingFile.Skip(315).Take(3824), container.RecordingManager.FetchDecryptedRecording(recordings[0], 315, 4138));
+            Assert.Equal(Services.RecordingFile.Take(8), container.RecordingManager.FetchDecryptedRecording(recordings[1], 0, 7));
             Assert.Throws<InvalidOperationException>(() => container.RecordingManager.FetchDecryptedRecording(recordings[0], 500, 500));
             container.ConnectionManager.Close();
         }

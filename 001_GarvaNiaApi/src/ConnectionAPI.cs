@@ -27,8 +27,8 @@ namespace GarvaNia.Api
         }
 
         /// <summary>
-        /// Exchanges the credentials, sent as Basic auth, for a bearer token; any non-success
-        /// status throws.
+        /// Exchanges the credentials, sent as Basic auth, for a bearer token; rejected credentials
+        /// (401) throw UnauthorizedAccessException, any other non-success status throws.
         /// </summary>
         protected override async Task<AuthBearer> AuthenticateAsync(NetworkCredential credentials)
         {
@@ -36,6 +36,10 @@ namespace GarvaNia.Api
             request.Headers.Authorization = new BasicAuthenticationHeaderValue(credentials);
             Log.Debug("Called ZENLELIA for Auth");
             var response = await _httpClient.SendAsync(request);
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                throw new UnauthorizedAccessException("Authentication failure: " + Summary(response));
+            }
             if (!response.IsSuccessStatusCode)
             {
                 throw new Exception("Authentication failure: " + Summary(response));

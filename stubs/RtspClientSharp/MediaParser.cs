@@ -308,7 +308,7 @@ namespace RtspClientSharp
                     EmitAccessUnits(payload, time);
                     break;
                 default:
-                    Emit(new RawG726Frame(time, payload, int.Parse(_media.Encoding.Substring("G726-".Length))));
+                    Emit(new RawG726Frame(time, payload, int.Parse(_media.Encoding.Substring("G726-".Length)) / 8));
                     break;
             }
         }

@@ -78,7 +78,7 @@ namespace RtspClientSharp.RawFrames.Audio
     }
 
     /// <summary>
-    /// G.726 audio; BitsPerCodedSample is the figure of the payload name, e.g. 32 for G726-32.
+    /// G.726 audio; BitsPerCodedSample is the payload name's bit rate over 8 kHz, e.g. 4 for G726-32.
     /// </summary>
     public class RawG726Frame : RawAudioFrame
     {

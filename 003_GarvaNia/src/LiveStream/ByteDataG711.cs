@@ -5,7 +5,7 @@ namespace GarvaNia.LiveStream
 	internal class ByteDataG711 : ByteDataAudio
 	{
 		/// <summary>
-		/// Sample count uses the 16-bit figure, so 160 bytes give 160 * 8 / 16 = 80 samples.
+		/// Each byte is one 8-bit codeword, so 160 bytes give 160 samples.
 		/// </summary>
 		protected ByteDataG711(RawG711Frame frame) : base(frame)
 		{
@@ -13,7 +13,7 @@ namespace GarvaNia.LiveStream
 			Header.ChannelCount = frame.Channels;
 			Header.Frequency = frame.SampleRate;
 			Header.BitsPerSample = 16; // Note: We expand 8bit codeword to 16bit when at decoding
-			Header.SampleCount = (Data.Length * 8) / Header.BitsPerSample;
+			Header.SampleCount = Data.Length;
 		}
 	}
 	

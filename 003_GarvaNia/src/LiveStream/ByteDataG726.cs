@@ -12,22 +12,22 @@ namespace GarvaNia.LiveStream
 			Header.ChannelCount = 1;
 			Header.Frequency = 8000; // Always 8kHz
 			Header.BitsPerSample = frame.BitsPerCodedSample;
-			// For 32-bit coded samples, 80 bytes give 80 * 8 / 32 = 20 samples.
+			// For 4-bit coded samples (32 kbit/s), 80 bytes give 80 * 8 / 4 = 160 samples.
 			Header.SampleCount = (Data.Length * 8) / Header.BitsPerSample;
-			// Bit depths other than 16, 24, 32 or 40 throw, and the exception leaves the frame
-			// handler.
+			// Coded sample bit depths other than 2, 3, 4 or 5 throw, and the exception leaves the
+			// frame handler.
 			switch (frame.BitsPerCodedSample)
 			{
-				case 16:
+				case 2:
 					Header.CodecSubtype = 1; // ADPCM 16Kbit/s
 					break;
-				case 24:
+				case 3:
 					Header.CodecSubtype = 2; // ADPCM 24Kbit/s
 					break;
-				case 32:
+				case 4:
 					Header.CodecSubtype = 3; // ADPCM 32Kbit/s
 					break;
-				case 40:
+				case 5:
 					Header.CodecSubtype = 4; // ADPCM 40Kbit/s
 					break;
 				default:

@@ -36,6 +36,9 @@ namespace GarvaNia.LiveStream
         public virtual void Disable(Guid streamId)
         {
             _liveStreams[streamId].Disable();
+            // I-frames are dropped while video is off, so after enabling P-frames wait for a new one.
+            if (!_video.IsEnabled)
+                _lastSyncTime = null;
             // The connection is only closed once no stream needs it any more.
             if (!_liveStreams.Values.Any(liveStream => liveStream.IsEnabled))
             {

@@ -310,12 +310,11 @@ namespace GarvaNia.PlaybackSessions
             }
 
 
-            // True is returned even if MoveCursor fails to load the block.
+            // False when there is nowhere to go or MoveCursor fails to load the block.
             if (!newCursor.HasValue)
                 return false;
 
-            MoveCursor(newCursor.Value);
-            return true;
+            return MoveCursor(newCursor.Value);
         }
 
         public PlaybackReadResponse ReadData()

@@ -79,6 +79,7 @@ namespace GarvaNia.DriverFramework.Managers
       _uri = uri;
       _password = password;
       _connected = false;
+      _lastConnectCheck = DateTime.MinValue;
 
       // The user name has to be split first, because the device guid it carries is needed by
       // FetchDevice.
@@ -93,7 +94,7 @@ namespace GarvaNia.DriverFramework.Managers
     {
       Log.Information($"Closing connection to {_uri} as {_userName}:{_deviceGuid}");
       // Log.CloseAndFlush below closes the global Serilog logger for the whole process.
-      ConnectionAPI.Disconnect();
+      ConnectionAPI?.Disconnect();
       ConnectionAPI = null;
       _connected = false;
       Log.CloseAndFlush();
@@ -136,9 +137,9 @@ namespace GarvaNia.DriverFramework.Managers
 
     private void BuildBaseProxy()
     {
-      // Replacing the client first closes the old one.
+      // Replacing the client first disconnects the old one; the process-wide logger stays open.
       if (ConnectionAPI != null)
-        Close();
+        ConnectionAPI.Disconnect();
       ConnectionAPI = new ConnectionAPI(_uri);
     }
 
@@ -166,7 +167,8 @@ namespace GarvaNia.DriverFramework.Managers
         Log.Error(e.Message);
         Log.Warning("Unable to connect to {Uri} using user name {UserName}", _uri, _userName);
         _connected = false;
-        _authenticationIssue = false;
+        // The sign-in refuses rejected credentials with UnauthorizedAccessException.
+        _authenticationIssue = e is UnauthorizedAccessException;
         _connectMessage = e.Message;
         // After a failure the client is rebuilt so the next check starts fresh.
         BuildBaseProxy();
@@ -185,8 +187,9 @@ namespace GarvaNia.DriverFramework.Managers
       }
       catch
       {
-        // A device lookup failure is only logged, leaving _device as it was, possibly null.
+        // A device lookup failure is logged and passed on to the caller.
         Log.Warning($"Unable to find specified device guid {_deviceGuid}");
+        throw;
       }
     }
 

@@ -11,8 +11,8 @@ using Serilog;
 namespace GarvaNia.DriverFramework.Managers
 {
   /// <summary>
-  /// Keeps recordings in memory by id and guards them with one lock, so fetching, downloading and
-  /// unsubscribing for the same recording never run at the same time.
+  /// Keeps recordings in memory by id and guards them with one lock, so fetching, downloading,
+  /// subscribing and unsubscribing for the same recording never run at the same time.
   /// </summary>
   public class RecordingManager
   {
@@ -53,9 +53,9 @@ namespace GarvaNia.DriverFramework.Managers
         {
           var fileSize = fileStream.Length;
 
-          // Partial downloads are appended until the file reaches the requested start offset. Each
+          // Partial downloads are appended until the file holds the requested end offset. Each
           // request starts at the current file size, so the file only grows and never holds gaps.
-          while (offsetMin > fileSize)
+          while (offsetMax >= fileSize)
           {
             var buffer = _container.ConnectionManager.FetchRecordingPartial(recording.RecordingDescriptor, fileSize, null);
             // An empty partial would leave the file size unchanged and the loop would never end,
@@ -157,8 +157,11 @@ namespace GarvaNia.DriverFramework.Managers
 
     public void SubscribeToRecording(Recording recording, Guid playbackSessionId)
     {
-      Log.Information($"Subscribing playback Session {playbackSessionId} to recording {recording.Id}");
-      recording.AddSubscriber(playbackSessionId);
+      lock (_recordingsLock)
+      {
+        Log.Information($"Subscribing playback Session {playbackSessionId} to recording {recording.Id}");
+        recording.AddSubscriber(playbackSessionId);
+      }
     }
 
     public void UnsubscribeFromRecording(Recording recording, Guid playbackSessionId)
