@@ -187,8 +187,14 @@ namespace GarvaNia.Tests
         [Fact]
         public void Adts_WritesTheHeaderAndRefusesWhatItCannotCarry()
         {
-            var config = (AudioSpecificConfig)Index().Audio.StreamDescriptor.DecoderConfigDescriptor.DecoderSpecificInfo;
+            var decoderConfig = Index().Audio.StreamDescriptor.DecoderConfigDescriptor;
+            var config = (AudioSpecificConfig)decoderConfig.DecoderSpecificInfo;
             Assert.Equal((AudioObjectType.AAC_LC, 16000u, AudioChannelConfiguration.Mono), (config.ObjectType, config.SamplingFrequency, config.ChannelConfiguration));
+            // Saved, the decoder configuration is the file's own, from its tag at 67185 up to the two
+            // bytes of the audio specific config.
+            var saved = new MemoryStream();
+            decoderConfig.Save(new GarvaNia.Util.Helpers.BitStream(saved));
+            Assert.Equal(Services.RecordingFile.Skip(67185).Take(25), saved.ToArray());
 
             var header = new MemoryStream();
             Adts.WriteHeader(header, 100, config);

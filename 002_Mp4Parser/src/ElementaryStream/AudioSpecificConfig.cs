@@ -100,6 +100,15 @@ namespace Mp4Parser.ElementaryStream
             return (AudioChannelConfiguration)type;
         }
 
+        private static void WriteSamplingFrequency(BitStream stream, SamplingFrequencyIndex samplingFrequencyIndex, uint samplingFrequency)
+        {
+            stream.WriteBits((byte)samplingFrequencyIndex, 4);
+            if (samplingFrequencyIndex == SamplingFrequencyIndex.Escape)
+            {
+                stream.WriteBits(samplingFrequency, 24);
+            }
+        }
+
         private ulong BitsToDecode(BitStream stream)
         {
             // BitsToDecode is a member function of class BitStream in libAAC/src/bit_st.cpp. It seems like it always returns 0.
@@ -222,6 +231,27 @@ namespace Mp4Parser.ElementaryStream
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes the fields Load reads, in its order, then the three GASpecificConfig flags Load
+        /// skips as zero (1024-sample frames, no core coder, no extension) and zero bits up to the
+        /// next byte.
+        /// </summary>
+        public override void Save(BitStream stream)
+        {
+            base.Save(stream);
+            bool explicitSbr = ExtensionObjectType == AudioObjectType.SBR;
+            var signalledType = !explicitSbr ? ObjectType : ExtensionPresentFlagPS == 1 ? AudioObjectType.PS : AudioObjectType.SBR;
+            stream.WriteBits((byte)signalledType, 5);
+            WriteSamplingFrequency(stream, SamplingFrequencyIndex, SamplingFrequency);
+            stream.WriteBits((byte)ChannelConfiguration, 4);
+            if (explicitSbr)
+            {
+                WriteSamplingFrequency(stream, ExtensionSamplingFrequencyIndex, ExtensionSamplingFrequency);
+                stream.WriteBits((byte)ObjectType, 5);
+            }
+            stream.WriteBits(0, explicitSbr ? 10 : 3);
         }
     }
 }

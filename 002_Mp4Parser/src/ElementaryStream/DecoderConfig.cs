@@ -67,6 +67,7 @@ namespace Mp4Parser.ElementaryStream
 
         public override void Save(BitStream stream)
         {
+            base.Save(stream);
             stream.WriteBits((byte)ObjectType, 8);
             stream.WriteBits((byte)StreamType, 6);
             stream.WriteBits((UpStream ? 1 : 0), 1);
@@ -74,6 +75,7 @@ namespace Mp4Parser.ElementaryStream
             stream.WriteBits((long)DecodingBufferSize, 24);
             stream.WriteBits((long)MaximumBitrate, 32);
             stream.WriteBits((long)AverageBitRate, 32);
+            DecoderSpecificInfo.Save(stream);
         }
     }
 }

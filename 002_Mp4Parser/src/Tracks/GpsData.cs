@@ -64,7 +64,7 @@ namespace Mp4Parser.Tracks
             double.TryParse(speedText, NumberStyles.Any, CultureInfo.InvariantCulture, out double speedDouble);
 
             return new GpsData(
-                DateTime.ParseExact(timeText, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+                DateTime.ParseExact(timeText, new[] { "yyyy-MM-dd HH:mm:ss", "yy-MM-dd HH:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None),
                 latitudeDouble * (latitudeDirection == "S" ? -1 : 1),
                 longitudeDouble * (longitudeDirection == "W" ? -1 : 1),
                 speedDouble);

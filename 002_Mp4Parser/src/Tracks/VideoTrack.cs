@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MatrixIO.IO.Bmff;
 using MatrixIO.IO.Bmff.Boxes;
 using Mp4Parser.Boxes;
@@ -25,10 +26,18 @@ namespace Mp4Parser.Tracks
             _avcConfiguration = _avcSampleEntry.Child<AvcConfigurationBox>();
 
             SyncSampleBox syncSample = _sampleTable.Child<SyncSampleBox>();
-            _syncFrames = new List<uint>(syncSample.EntryCount);
-            foreach (SyncSampleBox.SyncSampleEntry entry in syncSample.Entries)
+            // Without a sync sample table every sample is a sync frame.
+            if (syncSample == null)
             {
-                _syncFrames.Add(entry.SampleNumber - 1);
+                _syncFrames = Enumerable.Range(0, (int)SampleCount).Select(i => (uint)i).ToList();
+            }
+            else
+            {
+                _syncFrames = new List<uint>(syncSample.EntryCount);
+                foreach (SyncSampleBox.SyncSampleEntry entry in syncSample.Entries)
+                {
+                    _syncFrames.Add(entry.SampleNumber - 1);
+                }
             }
 
             if (_syncFrames[0] != 0)
