@@ -65,21 +65,20 @@ namespace GarvaNia.Tests
         }
 
         [Fact]
-        public async Task Connection_RetriesA401OnceWithATokenRenewedOnlyAfterItsInterval()
+        public async Task Connection_RenewsTheTokenAfterItsIntervalOrOnA401AndRetriesOnce()
         {
-            var expired = new AnswerByToken();
-            var renewing = new TokenConnection(expired, 0);
+            var renewing = new TokenConnection(new AnswerByToken(), 0);
             await renewing.ConnectAsync(new NetworkCredential("demo", "pw"));
-            Assert.Equal(HttpStatusCode.OK, (await renewing.Get("api/v1/x")).StatusCode);
-            Assert.Equal(new[] { "token1", "token2" }, expired.Tokens);
+            await renewing.ConnectAsync(new NetworkCredential("demo", "pw"));
+            Assert.Equal(2, renewing.SignIns);
 
             var fresh = new AnswerByToken();
             var keeping = new TokenConnection(fresh, 3600);
             await keeping.ConnectAsync(new NetworkCredential("demo", "pw"));
             await keeping.ConnectAsync(new NetworkCredential("demo", "pw"));
-            Assert.Equal(HttpStatusCode.Unauthorized, (await keeping.Get("api/v1/x")).StatusCode);
             Assert.Equal(1, keeping.SignIns);
-            Assert.Equal(new[] { "token1", "token1" }, fresh.Tokens);
+            Assert.Equal(HttpStatusCode.OK, (await keeping.Get("api/v1/x")).StatusCode);
+            Assert.Equal(new[] { "token1", "token2" }, fresh.Tokens);
 
             await Assert.ThrowsAsync<UnauthorizedAccessException>(() => new TokenConnection(fresh, 0).Get("api/v1/x"));
         }

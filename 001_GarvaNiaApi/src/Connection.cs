@@ -112,8 +112,10 @@ namespace GarvaNia.Api
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 Log.Information("Authentication token seems to be expired; Attempting to reconnect using original credentials");
-                // ConnectAsync only re-authenticates when no token exists or the interval has
-                // passed, so the retry may reuse the same token.
+                response.Dispose();
+                // The rejected token counts as expired, so ConnectAsync authenticates afresh
+                // before the retry.
+                _lastBearerUpdate = default;
                 await ConnectAsync(_credentials); // If an exception is thrown while trying to re-authenticate; excellent.
 
                 // A request message cannot be sent twice, so the retry builds a new one.
