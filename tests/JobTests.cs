@@ -212,7 +212,7 @@ namespace GarvaNia.Tests
             var silence = Frames(streams, audio, 1, 3).Single();
             container.ConnectionManager.Close();
 
-            var logo = File.ReadAllBytes(Path.Combine(Services.Root, "003_GarvaNia", "src", "Resources", "Dallabex-Logo-1280x720.jpg"));
+            var logo = File.ReadAllBytes(Path.Combine(Services.Root, "GarvaNia", "src", "Resources", "Dallabex-Logo-1280x720.jpg"));
             Assert.Equal(1u, ((VideoHeader)pictures[0].Header).CodecType);
             Assert.Equal(logo, pictures[0].Data);
             var gap = ((VideoHeader)pictures[1].Header).TimestampFrame - ((VideoHeader)pictures[0].Header).TimestampFrame;
