@@ -13,7 +13,7 @@ namespace GarvaNia.LiveStream
         {
             Data = silence;
             BaseHeader = new AudioHeader {
-                Length = (ulong)0,
+                Length = 0,
                 Timestamp = dateTime,
                 CodecType = 1, // PCM
                 ChannelCount = 1,

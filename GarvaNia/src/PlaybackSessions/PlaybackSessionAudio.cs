@@ -23,7 +23,7 @@ namespace GarvaNia.PlaybackSessions
         protected AudioTrack _audioTrack => _track as AudioTrack;
 
         protected override DateTime? LowerBound(RecordingIndex recordingIndex) => recordingIndex.Audio?.SampleTimeAbsolute(0);
-        protected override DateTime? UpperBound(RecordingIndex recordingIndex) => recordingIndex.Audio?.SampleTimeAbsolute((long)(recordingIndex.Audio.SampleCount - 1));
+        protected override DateTime? UpperBound(RecordingIndex recordingIndex) => recordingIndex.Audio?.SampleTimeAbsolute(recordingIndex.Audio.SampleCount - 1);
 
         protected override Track Track()
         {

@@ -23,10 +23,9 @@ namespace GarvaNia.PlaybackSessions
 
         protected override DateTime? LowerBound(RecordingIndex recordingIndex) => recordingIndex.Gps?.SampleTimeAbsolute(0);
         /// <summary>
-        /// Assumes at least one sample; a count of 0 would wrap around when cast to long from
-        /// unsigned.
+        /// Assumes at least one sample; with a count of 0 the unsigned last index wraps around.
         /// </summary>
-        protected override DateTime? UpperBound(RecordingIndex recordingIndex) => recordingIndex.Gps?.SampleTimeAbsolute((long)(recordingIndex.Gps.SampleCount - 1));
+        protected override DateTime? UpperBound(RecordingIndex recordingIndex) => recordingIndex.Gps?.SampleTimeAbsolute(recordingIndex.Gps.SampleCount - 1);
 
         protected override Track Track()
         {

@@ -146,7 +146,7 @@ namespace GarvaNia.PlaybackSessions
             {
                 var nalUnitSize = stream.ReadBEUInt32();
                 output.WriteBEUInt32(1);
-                output.WriteBytes(stream.ReadBytes((int)(nalUnitSize)));
+                output.WriteBytes(stream.ReadBytes((int)nalUnitSize));
             }
 
             return output.ToArray();

@@ -70,11 +70,11 @@ namespace Mp4Parser.ElementaryStream
             base.Save(stream);
             stream.WriteBits((byte)ObjectType, 8);
             stream.WriteBits((byte)StreamType, 6);
-            stream.WriteBits((UpStream ? 1 : 0), 1);
+            stream.WriteBits(UpStream ? 1 : 0, 1);
             stream.WriteBits(1, 1);
-            stream.WriteBits((long)DecodingBufferSize, 24);
-            stream.WriteBits((long)MaximumBitrate, 32);
-            stream.WriteBits((long)AverageBitRate, 32);
+            stream.WriteBits(DecodingBufferSize, 24);
+            stream.WriteBits(MaximumBitrate, 32);
+            stream.WriteBits(AverageBitRate, 32);
             DecoderSpecificInfo.Save(stream);
         }
     }

@@ -106,7 +106,7 @@ namespace Mp4Parser.Tracks
             }
 
             // Quick search to quickly see if we have a direct match
-            int result = _sampleTime.BinarySearch((ulong)sampleTime);
+            int result = _sampleTime.BinarySearch(sampleTime);
             if (result >= 0)
             {
                 return (ulong)result;
