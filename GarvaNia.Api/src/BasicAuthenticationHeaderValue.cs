@@ -40,7 +40,7 @@ namespace GarvaNia.Api
             }
 
             // For example user "a" and password "b" encode "a:b" to "YTpi".
-            return System.Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password));
         }
     }
 }

@@ -11,7 +11,7 @@ namespace GarvaNia.LiveStream
 		/// <summary>
 		/// The image array is used as given, not copied, so one array can serve many frames.
 		/// </summary>
-		public ByteDataJpeg(byte[] image, System.DateTime dateTime)
+		public ByteDataJpeg(byte[] image, DateTime dateTime)
 		{
 			Data = image;
 			

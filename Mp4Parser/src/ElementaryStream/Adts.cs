@@ -1,4 +1,5 @@
 using System.IO;
+using GarvaNia.Util.Helpers;
 using Serilog;
 
 namespace Mp4Parser.ElementaryStream
@@ -23,7 +24,7 @@ namespace Mp4Parser.ElementaryStream
 
         public static void WriteHeader(Stream stream, uint rawFrameSize, AudioSpecificConfig config)
         {
-            GarvaNia.Util.Helpers.BitStream bitStream = new GarvaNia.Util.Helpers.BitStream(stream);
+            BitStream bitStream = new BitStream(stream);
 
             // Translate parameters from AudioSpecificConfig into ADTS syntax, reference:
             // http://wiki.multimedia.cx/index.php?title=ADTS

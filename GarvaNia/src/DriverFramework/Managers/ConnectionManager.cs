@@ -19,7 +19,7 @@ namespace GarvaNia.DriverFramework.Managers
   /// </summary>
   public class ConnectionManager : VideoOS.Platform.DriverFramework.Managers.ConnectionManager
   {
-    private static readonly TimeSpan ConnectionCheckPeriod = System.TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan ConnectionCheckPeriod = TimeSpan.FromSeconds(15);
 
 
     private ConnectionAPI ConnectionAPI;
