@@ -74,8 +74,7 @@ namespace GarvaNia.LiveStream
             var liveStream = _liveStreams[ConfigurationManager.VideoStreamId];
             if (liveStream.IsEnabled)
             {
-                var byteData = new ByteDataJpeg(_logo, DateTime.UtcNow);
-                liveStream.Enqueue(byteData);
+                liveStream.Enqueue(new ByteDataJpeg(_logo, DateTime.UtcNow));
             }
         }
 
@@ -84,8 +83,7 @@ namespace GarvaNia.LiveStream
             var liveStream = _liveStreams[ConfigurationManager.AudioStreamId];
             if (liveStream.IsEnabled)
             {
-                var byteData = new ByteDataSilence(DateTime.UtcNow);
-                liveStream.Enqueue(byteData);
+                liveStream.Enqueue(new ByteDataSilence(DateTime.UtcNow));
             }
         }
         

@@ -328,15 +328,13 @@ namespace GarvaNia.PlaybackSessions
             var previous = (PreviousBlockTime(_block.Index, _cursor) is DateTime dr) ? dr : DateTime.MinValue;
             var next = (NextBlockTime(_block.Index, _cursor) is DateTime df) ? df : DateTime.MaxValue;
 
-            var playbackResponse = new PlaybackReadResponse
+            return new PlaybackReadResponse
             {
                 SequenceNumber = (int)Recording.Id,
                 Previous = previous,
                 Next = next,
                 Frames = frames
             };
-
-            return playbackResponse;
         }
 
         protected abstract List<PlaybackFrame> BlockFrames();

@@ -94,7 +94,7 @@ namespace GarvaNia.PlaybackSessions
                 SampleCount = (int)_audioTrack.SampleCount
             };
 
-            var frames = new List<PlaybackFrame>
+            return new List<PlaybackFrame>
             {
                 new PlaybackFrame
                 { 
@@ -103,8 +103,6 @@ namespace GarvaNia.PlaybackSessions
                     AnyMotion = true
                 }
             };
-
-            return frames;
         }
 
         private byte[] MilestoneEncodedAudio()

@@ -73,7 +73,7 @@ namespace GarvaNia.PlaybackSessions
                 Timestamp = timeStamp
             };
 
-            var frames = new List<PlaybackFrame>
+            return new List<PlaybackFrame>
             {
                 new PlaybackFrame
                 { 
@@ -81,8 +81,6 @@ namespace GarvaNia.PlaybackSessions
                     Header = header
                 }
             };
-
-            return frames;
         }
 
         private byte[] MilestoneEncodedMetadata()

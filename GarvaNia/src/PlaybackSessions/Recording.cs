@@ -66,8 +66,7 @@ namespace GarvaNia.PlaybackSessions
             if (!RecordingFileExists())
                 return 0;
 
-            var fileInfo = new FileInfo(RecordingAbsolutePath);
-            return fileInfo.Length;
+            return new FileInfo(RecordingAbsolutePath).Length;
         }
 
         public byte[] GetRecordingFileBuffer(long offsetMin, long offsetMax)

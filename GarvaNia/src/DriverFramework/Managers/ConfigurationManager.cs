@@ -59,9 +59,7 @@ namespace GarvaNia.DriverFramework.Managers
     protected override IDictionary<string, string> BuildHardwareSettings()
     {
       // This method is used to create default values for settings recognized by all drivers
-      var settings = new Dictionary<string, string>();
-
-      return settings;
+      return new Dictionary<string, string>();
     }
 
     protected override ICollection<ISetupField> BuildFields()

@@ -158,9 +158,7 @@ namespace GarvaNia.DriverFramework.Managers
                                 CreatedAt = DateTimeOffset.Parse(r.GetString(12)),
                                 UpdatedAt = r.IsDBNull(13) ? (DateTimeOffset?)null : DateTimeOffset.Parse(r.GetString(13))
                             };
-                            var recording = new PlaybackSessions.Recording(recordingDescriptor);
-
-                            recordings.Add(recording);
+                            recordings.Add(new PlaybackSessions.Recording(recordingDescriptor));
                         }
                     }
                 }
