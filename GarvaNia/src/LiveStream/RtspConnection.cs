@@ -37,7 +37,7 @@ namespace GarvaNia.LiveStream
         }
 
         /// <summary>
-        /// This function is called by the stream to kill off an existing rstp task
+        /// This function is called by the stream to kill off an existing rtsp task
         /// </summary>
         public void Deactivate()
         {

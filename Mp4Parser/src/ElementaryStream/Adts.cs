@@ -65,7 +65,7 @@ namespace Mp4Parser.ElementaryStream
                 Log.Warning("ADTS conversion may fail for custom audio channel configurations. Check this condition.");
             }
 
-            // | graph               extensionFlag
+            // | -                   extensionFlag
             // --------------------------------------------
             if (config.ExtensionPresentFlagPS != -1 || config.ExtensionPresentFlagSBR != -1)
             {

@@ -143,7 +143,7 @@ namespace Mp4Parser.Tracks
                 SampleToChunkBox.SampleToChunkEntry entry = _sampleToChunk.Entries[(int)group];
 
                 // The sample to chunk table is a map, where a group/entry contains all samples up until the one in the next entry.
-                // The entries are not repeated entries (i.e. the entries are unique and lagins adds onto the previous group).
+                // The entries are not repeated entries (i.e. the entries are unique and each adds onto the previous group).
                 uint nextChunk = group < _groupCount - 1 ? _sampleToChunk.Entries[(int)group + 1].FirstChunk : _chunkCount + 1;
                 nextChunk -= entry.FirstChunk;
 
